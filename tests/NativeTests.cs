@@ -18,10 +18,10 @@ public sealed class NativeTests
 
         JsonElement links = Native.Read(Native.k2_public_links(config));
 
-        var expected = JsonDocument.Parse(config).RootElement.GetProperty("links").EnumerateArray()
-            .Select(link => (link.GetProperty("id").GetString(), link.GetProperty("url").GetString()));
-        Assert.Equal(expected, links.EnumerateArray()
-            .Select(link => (link.GetProperty("id").GetString(), link.GetProperty("url").GetString())));
+        static (string?, string?) Link(JsonElement link) =>
+            (link.GetProperty("id").GetString(), link.GetProperty("url").GetString());
+        Assert.Equal(JsonDocument.Parse(config).RootElement.GetProperty("links").EnumerateArray().Select(Link),
+            links.EnumerateArray().Select(Link));
         Assert.Equal(4, links.GetArrayLength());
         using var resource = typeof(NativeCore).Assembly.GetManifestResourceStream("korhan_secure_core.dll")!;
         string digest = Convert.ToHexString(SHA256.HashData(resource));
