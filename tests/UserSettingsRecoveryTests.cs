@@ -14,13 +14,12 @@ public sealed class UserSettingsRecoveryTests : IDisposable
 
     public void Dispose() => Directory.Delete(install, true);
 
-    private string Write(string relative, string text, int hoursAgo)
+    private void Write(string relative, string text, int hoursAgo)
     {
         string path = Path.Combine(install, relative);
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllText(path, text);
         File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddHours(-hoursAgo));
-        return path;
     }
 
     private void Recover() => UserSettingsRecovery.Recover(install, Path.Combine(install, ".korhan"));
